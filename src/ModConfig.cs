@@ -38,6 +38,15 @@ internal static class ModConfig
     internal static ConfigEntry<int> SprayColorIndex { get; private set; } = null!;
     internal static ConfigEntry<string> SprayColorHex { get; private set; } = null!;
     internal static ConfigEntry<bool> SprayAcceptHostColor { get; private set; } = null!;
+    internal static ConfigEntry<bool> GrabBeforeStart { get; private set; } = null!;
+    internal static ConfigEntry<bool> JuggleEnabled { get; private set; } = null!;
+    internal static ConfigEntry<bool> JuggleBuffer { get; private set; } = null!;
+    internal static ConfigEntry<bool> JuggleInTournaments { get; private set; } = null!;
+    internal static ConfigEntry<float> JuggleScrollCooldown { get; private set; } = null!;
+    internal static ConfigEntry<float> JuggleAfterSwitch { get; private set; } = null!;
+    internal static ConfigEntry<float> JuggleWindow { get; private set; } = null!;
+    internal static ConfigEntry<float> JuggleGrabSettleScale { get; private set; } = null!;
+    internal static ConfigEntry<bool> JuggleDebugLog { get; private set; } = null!;
     internal static ConfigEntry<bool> FastDropship { get; private set; } = null!;
     internal static ConfigEntry<float> FastDropshipSpeed { get; private set; } = null!;
     internal static ConfigEntry<bool> DropshipWaitForOpen { get; private set; } = null!;
@@ -161,5 +170,23 @@ internal static class ModConfig
             "Sounds actually played at the same time (32-255). Only ever raised, never lowered.");
         VirtualVoices = file.Bind("Audio", "VirtualVoices", 512,
             "Sounds tracked at once (the quietest beyond RealVoices are silenced but kept in time), at least RealVoices, up to 4095. Only ever raised.");
+        GrabBeforeStart = file.Bind("Fixes", "GrabBeforeStart", true,
+            "Make every item type grabbable before the game starts when the round loads. Tournament mode hands the game back untouched.");
+        JuggleEnabled = file.Bind("Juggle", "JuggleEnabled", true,
+            "Close grabs/drops/switches that vanilla eats while its switch cooldown or a grab/throw animation is running.");
+        JuggleBuffer = file.Bind("Juggle", "JuggleBuffer", true,
+            "Queue every E / G / scroll / utility press made while the player is still busy; it runs in order once the cooldown and animation are over.");
+        JuggleInTournaments = file.Bind("Juggle", "JuggleInTournaments", false,
+            "Keep Juggle running in tournament mode instead of pausing it.");
+        JuggleScrollCooldown = file.Bind("Juggle", "JuggleScrollCooldown", 0.3f,
+            "Switch cooldown after a scroll or utility switch (vanilla 0.25s/0.3s), never below 0.05s and never above the vanilla value.");
+        JuggleAfterSwitch = file.Bind("Juggle", "JuggleAfterSwitch", 0.2f,
+            "Switch cooldown for grabs and drops (vanilla 0.2s), never below 0.05s and never above the vanilla value.");
+        JuggleWindow = file.Bind("Juggle", "JuggleWindow", 0.3f,
+            "Seconds a queued press stays valid (0.05-1).");
+        JuggleGrabSettleScale = file.Bind("Juggle", "JuggleGrabSettleScale", 1f,
+            "Scale for the part of the grab animation beyond 0.2s (0-1; 1 = vanilla).");
+        JuggleDebugLog = file.Bind("Juggle", "JuggleDebugLog", false,
+            "Log every buffered, run, expired and dropped press.");
     }
 }

@@ -25,13 +25,13 @@ internal static class SuiteAnnounce
             // sends, so the line appears once.
             if (present.Count == 0 || present[0].Guid != myGuid) return;
             if (present.Count == Suite.Length)
-                ChatUtil.Send($"Simple Suite by LannoDor: {present.Count}/{Suite.Length} plugins loaded — /help", silent: false);
+                ChatUtil.Send($"Simple Suite by LannoDor: {present.Count}/{Suite.Length} plugins loaded — /help");
             else
             {
                 // Example: if only SimpleBlackBox is absent, this gives "SimpleBlackBox" and the
                 // line reads 3/4.
                 string missing = string.Join(", ", Suite.Where(s => !Chainloader.PluginInfos.ContainsKey(s.Guid)).Select(s => s.Name));
-                ChatUtil.Send($"Simple Suite by LannoDor: {present.Count}/{Suite.Length} plugins loaded (missing: {missing}) — /help", silent: false);
+                ChatUtil.Send($"Simple Suite by LannoDor: {present.Count}/{Suite.Length} plugins loaded (missing: {missing}) — /help");
             }
         }
         catch (Exception ex) { Plugin.Logger.LogError($"[SuiteAnnounce] {ex}"); }

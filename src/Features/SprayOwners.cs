@@ -174,6 +174,9 @@ namespace SimpleOptimize.Features
                     return; // our own choice is already known
                 }
                 Remember(who, c);
+                // [Spray] AcceptHostColor: with the host's own choice, the cans this player holds
+                // take it when on, or this player's own when off (this handler only runs on clients).
+                if (nm != null && who == NetworkManager.ServerClientId) Remember(nm.LocalClientId, ModConfig.SprayAcceptHostColor.Value ? c : Mine());
                 // Cached tinted sets are dropped so cans are rebuilt for the new choice.
                 SprayColor.ForgetCachedMaterials();
             }
