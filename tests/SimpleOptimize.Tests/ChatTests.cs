@@ -104,7 +104,7 @@ public class ChatTests : GameTest
         Type("/opt dropship off");
         Assert.Contains("Fast cargo dropship OFF", LastChat);
         Type("/opt cargo");
-        Assert.StartsWith("Speeds: ", StripTags(LastChat));
+        Assert.Contains("Speeds: 1 = 40s/30s (vanilla)", LastChat);
     }
 
     [Fact]
@@ -162,6 +162,4 @@ public class ChatTests : GameTest
             File.WriteAllText(cfg, saved);
         }
     }
-
-    private static string StripTags(string s) => System.Text.RegularExpressions.Regex.Replace(s, "<.*?>", "");
 }

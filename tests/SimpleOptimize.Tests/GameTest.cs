@@ -41,6 +41,8 @@ public abstract class GameTest
     protected GameTest()
     {
         StandInLoop.LoadScene();
+        // What the last test's round left pending on the plug-in's kept coroutine runner runs out with no HUD.
+        StandInLoop.Run(4f);
         Steamworks.SteamFriends.StandInReset();
         foreach (PropertyInfo p in typeof(ModConfig).GetProperties(BindingFlags.Static | BindingFlags.NonPublic))
         {
