@@ -29,14 +29,14 @@ namespace SimpleOptimize.Features
             }
         }
 
-        /// <summary>Landing animation at the level's speed; written only when it differs.</summary>
+        /// <summary>Landing animation at the level's speed (vanilla 1 while off); written only when it differs.</summary>
         internal static void SyncAnimator(ItemDropship d)
         {
             if (d == null || d.shipAnimator == null)
             {
                 return;
             }
-            float speed = Level;
+            float speed = Enabled ? Level : 1;
             if (d.shipAnimator.speed != speed)
             {
                 d.shipAnimator.speed = speed;

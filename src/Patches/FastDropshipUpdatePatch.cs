@@ -27,10 +27,12 @@ namespace SimpleOptimize.Patches
         {
             try
             {
-                if (__instance == null || !FastDropship.Enabled) return;
+                if (__instance == null) return;
 
-                // Runs on clients as well, before the server check below.
+                // Runs on clients as well, and while off, so turning the feature off puts the
+                // animation back to vanilla speed.
                 FastDropship.SyncAnimator(__instance);
+                if (!FastDropship.Enabled) return;
 
                 var net = NetworkManager.Singleton;
                 // Only the server changes shipTimer. Clients receive it through the game.

@@ -64,7 +64,7 @@ public class ChatTests : GameTest
     {
         Round();
         Type("/opt spray");
-        Assert.Contains("palette unknown until a can spawns", Chat[Chat.Count - 2]);
+        Assert.Contains("spray: vanilla (seeded per save)", Chat[Chat.Count - 2]);
         Assert.Contains("Usage: /opt spray <index>", LastChat);
         Type("/opt spray 7");
         Assert.Equal(7, ModConfig.SprayColorIndex.Value);
