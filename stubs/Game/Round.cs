@@ -161,7 +161,7 @@ public class StartOfRound : NetworkBehaviour
     {
         for (int i = 0; i < allPlayerScripts.Length; i++)
         {
-            if (allPlayerScripts[i].isPlayerControlled && allPlayerScripts[i].actualClientId == clientId)
+            if ((allPlayerScripts[i].isPlayerControlled || allPlayerScripts[i].isPlayerDead) && allPlayerScripts[i].actualClientId == clientId)
                 OnPlayerDC(i, clientId);
         }
     }
