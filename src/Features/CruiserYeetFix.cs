@@ -35,9 +35,9 @@ internal static class CruiserYeetFix
             float now = Time.realtimeSinceStartup;
             Bounds bounds = __instance.boundsCollider.bounds;
             Bounds grown = bounds;
-            // The literal 1.5 matches ReleaseMargin, so the ghost is released only 1.5 m outside
-            // the box on each side.
-            grown.Expand(1.5f);
+            // Expand grows the size, half on each side, so twice ReleaseMargin releases the ghost
+            // only ReleaseMargin (1.5 m) outside the box on each side.
+            grown.Expand(2 * ReleaseMargin);
 
             Transform vt = __instance.transform;
             foreach (var p in sor.allPlayerScripts)

@@ -111,6 +111,20 @@ public static class StandInGame
         return item;
     }
 
+    /// <summary>Spawns the cruiser at a spot: a 4 x 3 x 6 m bounds box, its body collider and the two seat triggers.</summary>
+    public static VehicleController SpawnCruiser(Vector3 position)
+    {
+        var go = new GameObject("CompanyCruiser");
+        go.transform.position = position;
+        go.AddComponent<NetworkObject>().Spawn();
+        VehicleController car = go.AddComponent<VehicleController>();
+        car.boundsCollider = Box("Bounds", go.transform, new Vector3(0f, 1.5f, 0f), new Vector3(4f, 3f, 6f), true);
+        car.physicsCollider = Box("Body", go.transform, new Vector3(0f, 1f, 0f), new Vector3(3.6f, 2f, 5.6f), false);
+        car.driverSeatTrigger = Box("DriverSeat", go.transform, new Vector3(-0.8f, 1f, 0f), Vector3.one, true).gameObject.AddComponent<InteractTrigger>();
+        car.passengerSeatTrigger = Box("PassengerSeat", go.transform, new Vector3(0.8f, 1f, 0f), Vector3.one, true).gameObject.AddComponent<InteractTrigger>();
+        return car;
+    }
+
     /// <summary>Host: a client joins with its Steam id; it takes the first free slot.</summary>
     public static PlayerControllerB Join(ulong clientId, ulong steamId)
     {
