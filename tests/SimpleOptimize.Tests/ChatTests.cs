@@ -66,8 +66,6 @@ public class ChatTests : GameTest
         Type("/opt spray");
         Assert.Contains("spray: vanilla (seeded per save)", Chat[Chat.Count - 2]);
         Assert.Contains("Usage: /opt spray <index>", LastChat);
-        Type("/opt spray 7");
-        Assert.Equal(7, ModConfig.SprayColorIndex.Value);
         SprayCan();
         StandInLoop.Frame();
         Type("/opt spray 7");
