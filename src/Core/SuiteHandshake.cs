@@ -43,6 +43,8 @@ internal static class SuiteHandshake
     {
         _modded.Clear();
         _hostModded = _hostPlayers = 0;
+        // The spray table too: client ids start again in each session, so old entries would colour new players' cans.
+        SprayOwners.Reset();
     }
 
     // Called at each round start, after Reset.
