@@ -15,9 +15,6 @@ namespace SimpleOptimize.Features
         // The factor a web multiplies hinderedMultiplier by when it catches the player.
         private const float WebSlowFactor = 3.5f;
 
-        internal static int Fixed { get; private set; }
-        internal static int Healed { get; private set; }
-
         private static bool IsLocal(PlayerControllerB player)
         {
             // Cast to Object so Unity's equality is used.
@@ -43,7 +40,6 @@ namespace SimpleOptimize.Features
                         if (player.hinderedMultiplier < 1f) player.hinderedMultiplier = 1f;
                         // With no trapped player, vanilla RemoveWeb and OnDestroy leave the player alone.
                         web.currentTrappedPlayer = null;
-                        Fixed++;
                         Plugin.Logger.LogInfo($"[SpiderWebFix] web {trapID} removed; undid its slow once (hindered x{player.hinderedMultiplier}, count {player.isMovementHindered}).");
                     }
                 }
@@ -72,7 +68,6 @@ namespace SimpleOptimize.Features
                     Plugin.Logger.LogInfo($"[SpiderWebFix] healed a stale slow (hindered x{__instance.hinderedMultiplier}, count {__instance.isMovementHindered}).");
                     __instance.hinderedMultiplier = 1f;
                     __instance.isMovementHindered = 0;
-                    Healed++;
                 }
                 catch (Exception e)
                 {

@@ -18,8 +18,6 @@ namespace SimpleOptimize.Features
         // When the flag was first seen set; -1 while it is clear. Main thread only.
         private static float _setSince = -1f;
 
-        internal static int Cleared { get; private set; }
-
         [HarmonyPostfix]
         private static void Postfix(PlayerControllerB __instance)
         {
@@ -46,7 +44,6 @@ namespace SimpleOptimize.Features
                 if (now - _setSince <= MaxThrowTime) return;
                 __instance.throwingObject = false;
                 _setSince = -1f;
-                Cleared++;
                 Plugin.Logger.LogWarning($"[StuckInteractFix] throwingObject stayed set for over {MaxThrowTime} s (server answer lost); cleared it.");
             }
             catch (Exception e)

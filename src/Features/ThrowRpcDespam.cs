@@ -13,8 +13,6 @@ namespace SimpleOptimize.Features
     {
         private const string SpamPrefix = "ThrowObjectClientRpc called for an object";
 
-        internal static int Dropped { get; private set; }
-
         [HarmonyPrefix]
         private static bool Prefix(object message)
         {
@@ -22,7 +20,6 @@ namespace SimpleOptimize.Features
             {
                 if (!ModConfig.MuteThrowRpcSpam.Value || !(message is string text)) return true;
                 if (!text.StartsWith(SpamPrefix, StringComparison.Ordinal)) return true;
-                Dropped++;
                 // Returning false skips the original Debug.LogError.
                 return false;
             }
