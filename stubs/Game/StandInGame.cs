@@ -152,7 +152,7 @@ public static class StandInGame
         p.playerSteamId = SteamIdBase + p.playerClientId;
         p.playerUsername = name;
         p.usernameBillboardText.text = name;
-        p.NetworkObject.ChangeOwnership(clientId);
+        p.NetworkObject.StandInReplicateOwner(clientId);
         StartOfRound.Instance.connectedPlayersAmount++;
     }
 

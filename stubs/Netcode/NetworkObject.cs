@@ -43,6 +43,9 @@ namespace Unity.Netcode
                 OwnerClientId = newOwnerClientId;
         }
 
+        /// <summary>Stand-in: the owner that the server's spawn message replicates to a client's copy.</summary>
+        public void StandInReplicateOwner(ulong ownerClientId) => OwnerClientId = ownerClientId;
+
         /// <summary>Stand-in: forgets every spawned object and restarts ids at 1 (for tests).</summary>
         public static void ResetIds()
         {

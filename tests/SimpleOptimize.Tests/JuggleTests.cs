@@ -1,4 +1,6 @@
 using GameNetcodeStuff;
+using SimpleOptimize.Core;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -21,7 +23,7 @@ public class JuggleTests : GameTest
     [Fact]
     public void PressesDuringAGrabRunInOrderWhenItEnds()
     {
-        PlayerControllerB p = Round().localPlayerController;
+        PlayerControllerB p = Round(asHost: false).localPlayerController;
         GrabbableObject near = Ahead(p, 1f), far = Ahead(p, 2f);
         p.Interact_performed(Press);
         StandInLoop.Run(0.2f);
@@ -36,6 +38,28 @@ public class JuggleTests : GameTest
         Assert.False(far.isHeld);
         Assert.True(near.isHeld);
         Assert.Equal(2, p.currentItemSlot);
+
+        // While the host's tournament flag is up, a drop during a grab is lost, unless JuggleInTournaments is on.
+        CustomMessagingManager messages = NetworkManager.Singleton.CustomMessagingManager;
+        StandInLoop.Run(0.3f);
+        messages.Deliver(TournamentGate.Msg, 0, new byte[] { 1 });
+        try
+        {
+            foreach (bool inTournaments in new[] { false, true })
+            {
+                ModConfig.JuggleInTournaments.Value = inTournaments;
+                GrabbableObject item = Ahead(p, 1f);
+                p.Interact_performed(Press);
+                StandInLoop.Run(0.2f);
+                p.Discard_performed(Press);
+                StandInLoop.Run(0.5f);
+                Assert.Equal(inTournaments, !item.isHeld);
+            }
+        }
+        finally
+        {
+            messages.Deliver(TournamentGate.Msg, 0, new byte[] { 0 });
+        }
     }
 
     [Fact]
