@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using HarmonyLib;
 using SimpleOptimize.Features;
 using Unity.Collections;
 using Unity.Netcode;
@@ -103,20 +105,28 @@ internal static class SuiteHandshake
         {
             // A repeated hello changes nothing and sends nothing.
             if (!_modded.Add(sender)) return;
-            NetworkManager nm = NetworkManager.Singleton;
-            int modded = ModdedOnHost(nm);
-            int players = nm.ConnectedClientsIds.Count;
-            Plugin.Logger.LogInfo($"[Handshake] client {sender} runs SimpleOptimize ({modded}/{players}).");
-            using (FastBufferWriter w = new FastBufferWriter(8, Allocator.Temp))
-            {
-                w.WriteValueSafe(modded);
-                w.WriteValueSafe(players);
-                nm.CustomMessagingManager.SendNamedMessageToAll(CountMsg, w, NetworkDelivery.Reliable);
-            }
+            Plugin.Logger.LogInfo($"[Handshake] client {sender} runs SimpleOptimize.");
+            SendCount();
         }
         catch (Exception e)
         {
             Plugin.Logger.LogError($"[Handshake.OnHello] {e}");
+        }
+    }
+
+    // Host: sends every client the lobby's count, on each hello and whenever a client connects or leaves.
+    internal static void SendCount()
+    {
+        NetworkManager nm = NetworkManager.Singleton;
+        if (nm?.CustomMessagingManager == null || !nm.IsHost) return;
+        int modded = ModdedOnHost(nm);
+        int players = nm.ConnectedClientsIds.Count;
+        Plugin.Logger.LogInfo($"[Handshake] {modded}/{players} players run SimpleOptimize.");
+        using (FastBufferWriter w = new FastBufferWriter(8, Allocator.Temp))
+        {
+            w.WriteValueSafe(modded);
+            w.WriteValueSafe(players);
+            nm.CustomMessagingManager.SendNamedMessageToAll(CountMsg, w, NetworkDelivery.Reliable);
         }
     }
 
@@ -137,4 +147,20 @@ internal static class SuiteHandshake
             Plugin.Logger.LogError($"[Handshake.OnCount] {e}");
         }
     }
+}
+
+/// <summary>
+/// On the host: a client connected or left, so every client gets the lobby's new count.
+/// </summary>
+[HarmonyPatch]
+internal static class SuiteHandshakeLobbyPatch
+{
+    private static IEnumerable<MethodBase> TargetMethods() => new[]
+    {
+        AccessTools.Method(typeof(StartOfRound), nameof(StartOfRound.OnClientConnect)),
+        AccessTools.Method(typeof(StartOfRound), nameof(StartOfRound.OnClientDisconnect)),
+    };
+
+    [HarmonyPostfix]
+    private static void Postfix() => SuiteHandshake.SendCount();
 }

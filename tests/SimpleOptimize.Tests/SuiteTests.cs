@@ -50,7 +50,7 @@ public class SuiteTests : GameTest
         Type("/opt transit");
         Assert.Contains(" · 1/2 players run SimpleOptimize · ", LastChat);
         Messages.Deliver(SuiteHandshake.HelloMsg, 1, new byte[0]);
-        CustomMessagingManager.SentMessage count = Messages.Sent.Single(m => m.Name == SuiteHandshake.CountMsg);
+        CustomMessagingManager.SentMessage count = Messages.Sent.Last(m => m.Name == SuiteHandshake.CountMsg);
         Assert.Equal(new ulong[] { 1 }, count.Targets);
         Type("/opt transit");
         Assert.Contains(" · 2/2 players run SimpleOptimize · ", LastChat);
@@ -141,5 +141,21 @@ public class SuiteTests : GameTest
         Assert.True(round.inShipPhase);
         Type("/opt transit");
         Assert.Contains("2/3 players run SimpleOptimize · latched: departure vanilla (not every player runs SimpleOptimize)", LastChat);
+
+        // On a client the host's count follows each join and leave, and its landing is vanilla while anyone lacks the plug-in.
+        var counts = Messages.Sent.Where(m => m.Name == SuiteHandshake.CountMsg).ToList();
+        StandInGame.Leave(2);
+        CustomMessagingManager.SentMessage left = Messages.Sent.Last(m => m.Name == SuiteHandshake.CountMsg);
+        StandInLoop.LoadScene();
+        round = Round(asHost: false);
+        counts.ForEach(m => Messages.Deliver(m.Name, 0, m.Data));
+        Type("/opt transit");
+        Assert.Contains("2/3 players run SimpleOptimize (host's count)", LastChat);
+        round.currentLevel = round.levels.Single(l => l.sceneName == "CompanyBuilding");
+        round.StartGame();
+        Assert.Equal(1f, round.shipAnimator.speed);
+        Messages.Deliver(left.Name, 0, left.Data);
+        Type("/opt transit");
+        Assert.Contains("2/2 players run SimpleOptimize (host's count)", LastChat);
     }
 }
