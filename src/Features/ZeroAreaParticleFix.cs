@@ -1,5 +1,7 @@
+using System.Collections;
 using System.Collections.Generic;
 using HarmonyLib;
+using SimpleOptimize.Core;
 using UnityEngine;
 
 namespace SimpleOptimize.Features;
@@ -17,6 +19,11 @@ internal static class ZeroAreaParticleFix
     /// Starts far in the past so the first sweep is never throttled.
     /// </summary>
     private static float _lastSweep = -99f;
+
+    /// <summary>
+    /// A sweep is already waiting for the window's end.
+    /// </summary>
+    private static bool _deferred;
 
     internal static int DisabledCount => _disabled.Count;
 
@@ -61,9 +68,15 @@ internal static class ZeroAreaParticleFix
         try
         {
             if (!ModConfig.FixZeroAreaParticleSpam.Value) return;
-            // At most one sweep every 2 seconds; triggers inside that window are dropped, not
-            // deferred.
-            if (Time.realtimeSinceStartup - _lastSweep < 2f) return;
+            // At most one sweep every 2 seconds; triggers inside that window are deferred to one
+            // sweep when it ends.
+            float wait = 2f - (Time.realtimeSinceStartup - _lastSweep);
+            if (wait > 0f)
+            {
+                if (!_deferred) CoroutineRunner.Instance.StartCoroutine(SweepLater(wait, reason));
+                _deferred = true;
+                return;
+            }
             _lastSweep = Time.realtimeSinceStartup;
             _disabled.RemoveWhere(p => p == null);
 
@@ -83,6 +96,13 @@ internal static class ZeroAreaParticleFix
             if (n > 0) Plugin.Logger.LogInfo($"[ParticleFix] stopped {n} zero-area emitter(s); {_disabled.Count} total this session.");
         }
         catch (System.Exception ex) { Plugin.Logger.LogError($"[ZeroAreaParticleFix.Sweep] {ex}"); }
+    }
+
+    private static IEnumerator SweepLater(float wait, string reason)
+    {
+        yield return new WaitForSecondsRealtime(wait);
+        _deferred = false;
+        Sweep(reason);
     }
 
     [HarmonyPatch(typeof(DeadBodyInfo), "Start")]

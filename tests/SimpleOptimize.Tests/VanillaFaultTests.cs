@@ -91,8 +91,16 @@ public class VanillaFaultTests : GameTest
         DeadBodyInfo[] bodies = Object.FindObjectsByType<DeadBodyInfo>(FindObjectsSortMode.None);
         Assert.False(bodies.Single(b => b.playerScript == headless).bloodParticle.isEmitting);
         Assert.True(bodies.Single(b => b.playerScript == intact).bloodParticle.isEmitting);
+
+        // A second headless body inside the 2 s throttle is stopped when the window ends.
+        StandInLoop.Run(0.5f);
+        PlayerControllerB second = round.allPlayerScripts[3];
+        second.KillPlayer(Vector3.zero, deathAnimation: 1);
+        StandInLoop.Run(1.6f);
+        DeadBodyInfo body = Object.FindObjectsByType<DeadBodyInfo>(FindObjectsSortMode.None).Single(b => b.playerScript == second);
+        Assert.False(body.bloodParticle.isEmitting);
         Type("/opt");
-        Assert.True(Logged("zeroAreaEmitters stopped=1"));
+        Assert.True(Logged("zeroAreaEmitters stopped=2"));
     }
 
     [Fact]
