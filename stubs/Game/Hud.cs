@@ -49,7 +49,7 @@ public class HUDManager : NetworkBehaviour
         if (dontRepeat && ChatMessageHistory.Count > 0 && ChatMessageHistory[ChatMessageHistory.Count - 1].EndsWith(chatMessage)) return;
         string line = string.IsNullOrEmpty(nameOfUserWhoTyped) ? chatMessage : nameOfUserWhoTyped + ": " + chatMessage;
         ChatMessageHistory.Add(line);
-        System.Console.WriteLine("[Chat] " + Regex.Replace(line, "<.*?>", ""));
+        System.Console.WriteLine("[Chat] " + Regex.Replace(line, "</?color(=[^>]*)?>", ""));
     }
 
     /// <summary>Dead players' boxes are made once per player slot; an existing box is only shown again.</summary>
