@@ -19,7 +19,7 @@ namespace SimpleOptimize.Features
         {
             // Cast to Object so Unity's equality is used.
             return player != null
-                && (UnityEngine.Object)player == (UnityEngine.Object)GameNetworkManager.Instance?.localPlayerController;
+                && player == GameNetworkManager.Instance?.localPlayerController;
         }
 
         [HarmonyPatch(typeof(SandSpiderAI), nameof(SandSpiderAI.RemoveWeb))]

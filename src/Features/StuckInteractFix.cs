@@ -29,7 +29,7 @@ namespace SimpleOptimize.Features
                     return;
                 }
                 // Cast to Object so Unity's equality is used.
-                if ((UnityEngine.Object)__instance != (UnityEngine.Object)GameNetworkManager.Instance?.localPlayerController) return;
+                if (__instance != GameNetworkManager.Instance?.localPlayerController) return;
                 if (!__instance.throwingObject)
                 {
                     _setSince = -1f;

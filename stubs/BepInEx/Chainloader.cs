@@ -28,8 +28,5 @@ namespace BepInEx.Bootstrap
             go.AddComponent(pluginType);
             return info.Instance;
         }
-
-        /// <summary>Stand-in: forgets every loaded plug-in (for tests).</summary>
-        public static void Reset() => PluginInfos.Clear();
     }
 }

@@ -20,8 +20,6 @@ namespace Dissonance
     {
         private readonly List<VoicePlayerState> _players = new List<VoicePlayerState>();
 
-        public IReadOnlyList<VoicePlayerState> Players => _players;
-
         /// <summary>The state of the player with that id, or null when no such player is present.</summary>
         public VoicePlayerState FindPlayer(string playerId) => _players.Find(p => p.Name == playerId);
 
@@ -36,8 +34,5 @@ namespace Dissonance
             }
             return state;
         }
-
-        /// <summary>Stand-in: a player leaves voice.</summary>
-        public void RemovePlayer(string playerId) => _players.RemoveAll(p => p.Name == playerId);
     }
 }

@@ -17,7 +17,6 @@ public class GrabbableObject : NetworkBehaviour
     public PlayerControllerB playerHeldBy;
     public bool isInShipRoom;
     public bool isInElevator;
-    public bool isInFactory;
     public float fallTime = 1f;
     public bool hasHitGround = true;
     public bool reachedFloorTarget = true;
@@ -160,7 +159,6 @@ public class ItemDropship : NetworkBehaviour
     public bool deliveringOrder;
     public bool shipLanded;
     public bool shipDoorsOpened;
-    public bool playersFirstOrder = true;
     public List<int> itemsToDeliver = new List<int>();
     public Animator shipAnimator;
     private Terminal terminalScript;
@@ -189,7 +187,6 @@ public class ItemDropship : NetworkBehaviour
     {
         itemsToDeliver.AddRange(terminalScript.orderedItemsFromTerminal);
         terminalScript.orderedItemsFromTerminal.Clear();
-        playersFirstOrder = false;
         deliveringOrder = true;
         shipLanded = true;
         shipDoorsOpened = false;

@@ -37,7 +37,6 @@ namespace GameNetcodeStuff
         public bool isInHangarShipRoom;
         public bool isInElevator;
         public float drunkness;
-        public float movementSpeed = 4.6f;
         public float hinderedMultiplier = 1f;
         public int isMovementHindered;
 
@@ -61,7 +60,6 @@ namespace GameNetcodeStuff
         public GrabbableObject[] ItemSlots = new GrabbableObject[4];
         public int currentItemSlot;
         public GrabbableObject currentlyHeldObjectServer;
-        public GrabbableObject currentlyGrabbingObject;
         public bool isHoldingObject;
         public bool twoHanded;
         public bool isGrabbingObjectAnimation;
@@ -196,7 +194,6 @@ namespace GameNetcodeStuff
             if (item == null || item.isHeld || item.isPocketed || item.deactivated) return;
             if (!GameNetworkManager.Instance.gameHasStarted && !item.itemProperties.canBeGrabbedBeforeGameStart) return;
             if (FirstEmptyItemSlot(null) == -1) return;
-            currentlyGrabbingObject = item;
             isGrabbingObjectAnimation = true;
             grabbedObjectValidated = false;
             grabObjectAnimationTime = item.itemProperties.grabAnimationTime;

@@ -61,7 +61,6 @@ public class StartOfRound : NetworkBehaviour
     public TextMeshProUGUI mapScreenPlayerName;
     public Transform elevatorTransform;
     public Collider shipInnerRoomBounds;
-    public Collider shipBounds;
     public Animator shipAnimator;
     public VehicleController attachedVehicle;
     public AllItemsList allItemsList = new AllItemsList();
@@ -242,13 +241,12 @@ public class RoundManager : NetworkBehaviour
     public static RoundManager Instance;
     /// <summary>Weeds on the map that the weed killer can target, by index.</summary>
     public List<GameObject> weedPlants = new List<GameObject>();
-    public bool dungeonFinishedGeneratingForAllPlayers;
 
     private void Awake() { Instance = this; }
 
+    // Every machine: the level is generated. Nothing here reads the flag vanilla sets.
     public void FinishGeneratingNewLevelClientRpc()
     {
-        dungeonFinishedGeneratingForAllPlayers = true;
     }
 }
 

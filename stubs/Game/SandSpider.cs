@@ -15,7 +15,6 @@ public class SandSpiderAI : NetworkBehaviour
     {
         SandSpiderWebTrap web = new GameObject("SpiderWeb").AddComponent<SandSpiderWebTrap>();
         web.trapID = webTraps.Count;
-        web.mainScript = this;
         webTraps.Add(web);
         return web;
     }
@@ -40,7 +39,6 @@ public class SandSpiderAI : NetworkBehaviour
 public class SandSpiderWebTrap : MonoBehaviour
 {
     public int trapID;
-    public SandSpiderAI mainScript;
     public PlayerControllerB currentTrappedPlayer;
 
     // Stand-in for OnTriggerStay (the engine stand-in has no physics triggers): a player is in the web.

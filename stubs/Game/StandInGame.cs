@@ -35,7 +35,6 @@ public static class StandInGame
         sor.elevatorTransform = ship.transform;
         sor.shipAnimator = ship.AddComponent<Animator>();
         sor.shipInnerRoomBounds = Box("ShipInnerRoom", ship.transform, new Vector3(0f, 2f, 0f), new Vector3(12f, 4f, 8f), true);
-        sor.shipBounds = Box("ShipBounds", ship.transform, new Vector3(0f, 2f, 0f), new Vector3(14f, 5f, 10f), true);
         sor.mapScreen = new GameObject("MapScreen").AddComponent<ManualCameraRenderer>();
         sor.mapScreenPlayerName = new GameObject("MapScreenPlayerName").AddComponent<TextMeshProUGUI>();
         sor.levels = new[]

@@ -13,7 +13,6 @@ public class Terminal : NetworkBehaviour
 {
     // Item ids bought and waiting for the dropship (ItemDropship takes them).
     public List<int> orderedItemsFromTerminal = new List<int>();
-    public int groupCredits;
     // The screen's text after the last submitted sentence.
     public string currentText = "";
     // The sentence the player typed (vanilla reads it back from the screen's text).

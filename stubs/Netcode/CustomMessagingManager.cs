@@ -50,20 +50,12 @@ namespace Unity.Netcode
         /// <summary>Registering a name again replaces its handler.</summary>
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => _handlers[name] = callback;
 
-        public void UnregisterNamedMessageHandler(string name) => _handlers.Remove(name);
-
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
             => Sent.Add(new SentMessage(messageName, new[] { clientId }, messageStream.ToArray()));
-
-        public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-            => Sent.Add(new SentMessage(messageName, clientIds.ToArray(), messageStream.ToArray()));
 
         /// <summary>Goes to every connected client except this machine.</summary>
         public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
             => Sent.Add(new SentMessage(messageName, _owner.ConnectedClientsIds.Where(id => id != _owner.LocalClientId).ToArray(), messageStream.ToArray()));
-
-        /// <summary>Stand-in: true when a handler is registered under the name.</summary>
-        public bool IsRegistered(string name) => _handlers.ContainsKey(name);
 
         /// <summary>Stand-in: runs the handler for the name as if the bytes came from the sender; false when none is registered.</summary>
         public bool Deliver(string name, ulong senderClientId, byte[] data)

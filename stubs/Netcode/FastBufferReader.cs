@@ -1,7 +1,6 @@
 // Stand-in for Unity Netcode for GameObjects (FastBufferReader): plain working replacement, not Unity's code.
 using System;
 using System.Runtime.InteropServices;
-using Unity.Collections;
 
 namespace Unity.Netcode
 {
@@ -23,12 +22,6 @@ namespace Unity.Netcode
         public FastBufferReader(byte[] data)
         {
             _cursor = new Cursor { Bytes = (byte[])data.Clone() };
-        }
-
-        /// <summary>Reads what the writer holds so far.</summary>
-        public FastBufferReader(FastBufferWriter writer, Allocator allocator = Allocator.Temp)
-        {
-            _cursor = new Cursor { Bytes = writer.ToArray() };
         }
 
         public int Length => _cursor.Bytes.Length;

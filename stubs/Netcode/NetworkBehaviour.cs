@@ -1,5 +1,4 @@
-// Stand-in for Unity Netcode for GameObjects (NetworkBehaviour, RPC attributes and params): plain working replacement, not Unity's code.
-using System;
+// Stand-in for Unity Netcode for GameObjects (NetworkBehaviour): plain working replacement, not Unity's code.
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -18,21 +17,4 @@ namespace Unity.Netcode
         public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
         public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
     }
-
-    /// <summary>Marks a server RPC. In the stand-in the method simply runs locally.</summary>
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ServerRpcAttribute : Attribute
-    {
-        public bool RequireOwnership = true;
-    }
-
-    /// <summary>Marks a client RPC. In the stand-in the method simply runs locally.</summary>
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ClientRpcAttribute : Attribute
-    {
-    }
-
-    public struct ServerRpcParams { }
-
-    public struct ClientRpcParams { }
 }

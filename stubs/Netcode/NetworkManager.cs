@@ -75,14 +75,6 @@ namespace Unity.Netcode
             OnClientDisconnectCallback?.Invoke(clientId);
         }
 
-        /// <summary>Ends the session: no role, nothing connected, no messaging manager.</summary>
-        public void Shutdown(bool discardMessageQueue = false)
-        {
-            IsServer = IsHost = IsClient = IsListening = false;
-            _connected.Clear();
-            CustomMessagingManager = null;
-        }
-
         private void Begin(bool host, ulong localClientId)
         {
             IsServer = IsHost = host;

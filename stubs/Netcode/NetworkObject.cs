@@ -27,15 +27,6 @@ namespace Unity.Netcode
             Spawned[NetworkObjectId] = this;
         }
 
-        /// <summary>Unlists the object; destroys its GameObject unless destroy is false, as Netcode does.</summary>
-        public void Despawn(bool destroy = true)
-        {
-            if (!IsSpawned) return;
-            IsSpawned = false;
-            Spawned.Remove(NetworkObjectId);
-            if (destroy) Destroy(gameObject);
-        }
-
         /// <summary>Only the server changes ownership; elsewhere this does nothing.</summary>
         public void ChangeOwnership(ulong newOwnerClientId)
         {

@@ -11,12 +11,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> s_live = new List<GameObject>();
 
         internal readonly List<Component> _components = new List<Component>();
-        private bool _activeSelf = true;
         private bool _destroying;
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name)
         {
@@ -25,11 +20,6 @@ namespace UnityEngine
             transform._gameObject = this;
             _components.Add(transform);
             s_live.Add(this);
-        }
-
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components) AddComponent(t);
         }
 
         public Transform transform { get; }
@@ -42,23 +32,14 @@ namespace UnityEngine
 
         public bool CompareTag(string tag) => this.tag == tag;
 
-        public bool activeSelf => _activeSelf;
-
         public bool activeInHierarchy
         {
             get
             {
-                if (_destroyed || _destroying || !_activeSelf) return false;
+                if (_destroyed || _destroying) return false;
                 Transform parent = transform._parent;
                 return parent is null || parent.gameObject.activeInHierarchy;
             }
-        }
-
-        public void SetActive(bool value)
-        {
-            if (_activeSelf == value || _destroyed) return;
-            _activeSelf = value;
-            RefreshHierarchy();
         }
 
         // Brings every MonoBehaviour below here in line with the hierarchy: Awake/OnEnable when it became active, OnDisable when not.
@@ -102,22 +83,6 @@ namespace UnityEngine
                 if (!c._destroyed && type.IsInstanceOfType(c)) return c;
             }
             return null;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            foreach (Component c in _components)
-            {
-                if (!c._destroyed && c is T t) list.Add(t);
-            }
-            return list.ToArray();
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
         }
 
         public T GetComponentInChildren<T>(bool includeInactive = false)
@@ -201,12 +166,6 @@ namespace UnityEngine
 
         public Transform transform => _gameObject?.transform;
 
-        public string tag
-        {
-            get => _gameObject.tag;
-            set => _gameObject.tag = value;
-        }
-
         public bool CompareTag(string tag) => _gameObject.CompareTag(tag);
 
         internal override string GetName() => !(_gameObject is null) ? _gameObject.name : base.GetName();
@@ -220,10 +179,6 @@ namespace UnityEngine
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
 
         public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-
-        public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
-
-        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentInChildren<T>(includeInactive);
 
@@ -336,25 +291,15 @@ namespace UnityEngine
         {
             routine?.Stop();
         }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            StandInLoop.StopRoutine(this, routine);
-        }
-
-        public void StopAllCoroutines()
-        {
-            StandInLoop.StopCoroutines(this);
-        }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform _parent;
         internal readonly List<Transform> _children = new List<Transform>();
         private Vector3 _localPosition;
         private Quaternion _localRotation = Quaternion.identity;
-        private Vector3 _localScale = Vector3.one;
+        private readonly Vector3 _localScale = Vector3.one;
 
         internal Transform()
         {
@@ -364,18 +309,6 @@ namespace UnityEngine
         {
             get => _localPosition;
             set => _localPosition = value;
-        }
-
-        public Quaternion localRotation
-        {
-            get => _localRotation;
-            set => _localRotation = value;
-        }
-
-        public Vector3 localScale
-        {
-            get => _localScale;
-            set => _localScale = value;
         }
 
         public Vector3 position
@@ -390,29 +323,9 @@ namespace UnityEngine
             set => _localRotation = _parent is null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get => _localRotation.eulerAngles;
-            set => _localRotation = Quaternion.Euler(value);
-        }
-
         public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 up => rotation * Vector3.up;
-
-        public Vector3 right => rotation * Vector3.right;
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
 
         // Local point -> world, through scale, rotation and position of each level up.
         public Vector3 TransformPoint(Vector3 position)
@@ -429,10 +342,6 @@ namespace UnityEngine
         }
 
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         // Setting the parent keeps the world position and rotation, as SetParent(p, true).
         public Transform parent
@@ -477,10 +386,6 @@ namespace UnityEngine
             return false;
         }
 
-        public int childCount => _children.Count;
-
-        public Transform GetChild(int index) => _children[index];
-
         public Transform root
         {
             get
@@ -490,7 +395,5 @@ namespace UnityEngine
                 return t;
             }
         }
-
-        public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
     }
 }

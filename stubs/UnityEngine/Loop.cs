@@ -12,18 +12,11 @@ namespace UnityEngine
     {
         private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
         private static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
-        private static readonly List<(Object obj, double at)> s_delayed = new List<(Object, double)>();
 
         // One frame: Time advances by dt, then pending Starts, Updates, coroutines, LateUpdates, end-of-frame coroutines.
         public static void Frame(float dt = 1f / 60f)
         {
             Time.Advance(dt);
-            foreach ((Object obj, double at) in s_delayed.ToArray())
-            {
-                if (Time.s_time + 1e-6 < at) continue;
-                s_delayed.Remove((obj, at));
-                Object.Destroy(obj);
-            }
             foreach (MonoBehaviour mb in Behaviours())
             {
                 if (mb._destroyed || !mb._onEnabled || mb._started) continue;
@@ -60,27 +53,6 @@ namespace UnityEngine
             Physics.ResetIgnored();
         }
 
-        // Destroys every live object (hidden ones too), drops coroutines and pending destroys, and puts Time back to 0.
-        public static void Reset()
-        {
-            for (int pass = 0; pass < 3 && GameObject.s_live.Count > 0; pass++)
-            {
-                foreach (GameObject go in GameObject.s_live.ToArray())
-                {
-                    if (go.transform._parent is null) Object.DestroyImmediate(go);
-                }
-                foreach (GameObject go in GameObject.s_live.ToArray()) Object.DestroyImmediate(go);
-            }
-            foreach (GameObject go in GameObject.s_live) go._destroyed = true;
-            GameObject.s_live.Clear();
-            foreach (Coroutine c in s_coroutines) c.Stop();
-            s_coroutines.Clear();
-            s_delayed.Clear();
-            Time.ResetClock();
-            Physics.ResetIgnored();
-            AudioSettings.ResetToDefaults();
-        }
-
         private static bool Running(MonoBehaviour mb) => !mb._destroyed && mb._onEnabled && mb._started;
 
         private static List<MonoBehaviour> Behaviours()
@@ -95,8 +67,6 @@ namespace UnityEngine
             }
             return list;
         }
-
-        internal static void DestroyLater(Object obj, float t) => s_delayed.Add((obj, Time.s_time + t));
 
         // Invokes a message method (found by name, no parameters, on the type or its bases) through reflection.
         // An exception is logged and swallowed, as Unity does.
@@ -141,14 +111,6 @@ namespace UnityEngine
             return c;
         }
 
-        internal static void StopRoutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine c in s_coroutines)
-            {
-                if (ReferenceEquals(c._owner, owner) && ReferenceEquals(c._routine, routine)) c.Stop();
-            }
-        }
-
         internal static void StopCoroutines(MonoBehaviour owner)
         {
             foreach (Coroutine c in s_coroutines)
@@ -157,21 +119,13 @@ namespace UnityEngine
             }
         }
 
-        // When a routine ends, another pass lets those waiting on it go on in the same frame.
         private static void Resume(bool endOfFrame)
         {
-            for (int pass = 0; pass < 8; pass++)
+            foreach (Coroutine c in s_coroutines.ToArray())
             {
-                bool ended = false;
-                foreach (Coroutine c in s_coroutines.ToArray())
-                {
-                    if (!c.Ready(endOfFrame)) continue;
-                    c.Step();
-                    ended |= c._finished;
-                }
-                s_coroutines.RemoveAll(c => c._finished);
-                if (!ended) break;
+                if (c.Ready(endOfFrame)) c.Step();
             }
+            s_coroutines.RemoveAll(c => c._finished);
         }
     }
 
@@ -183,11 +137,7 @@ namespace UnityEngine
 
         public static float time => (float)s_time;
 
-        public static double timeAsDouble => s_time;
-
         public static float deltaTime { get; private set; }
-
-        public static float unscaledTime => (float)s_unscaled;
 
         public static float unscaledDeltaTime { get; private set; }
 
@@ -199,8 +149,6 @@ namespace UnityEngine
 
         public static float timeScale { get; set; } = 1f;
 
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-
         internal static void Advance(float dt)
         {
             frameCount++;
@@ -210,17 +158,6 @@ namespace UnityEngine
             s_time += deltaTime;
             // A running average that settles on a steady frame time.
             smoothDeltaTime = frameCount == 1 ? deltaTime : smoothDeltaTime + (deltaTime - smoothDeltaTime) * 0.2f;
-        }
-
-        internal static void ResetClock()
-        {
-            s_time = 0;
-            s_unscaled = 0;
-            deltaTime = 0f;
-            unscaledDeltaTime = 0f;
-            smoothDeltaTime = 0f;
-            frameCount = 0;
-            timeScale = 1f;
         }
     }
 
@@ -256,7 +193,7 @@ namespace UnityEngine
 
     public sealed class Coroutine : YieldInstruction
     {
-        private enum Wait { NextFrame, Seconds, Realtime, EndOfFrame, Other }
+        private enum Wait { NextFrame, Seconds, Realtime, EndOfFrame }
 
         internal readonly MonoBehaviour _owner;
         internal readonly IEnumerator _routine;
@@ -264,9 +201,6 @@ namespace UnityEngine
         private Wait _wait;
         private double _until;
         private int _yieldFrame;
-        private Coroutine _waitOn;
-        // The routine started from a yielded IEnumerator; it stops with this one.
-        private Coroutine _nested;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -277,7 +211,6 @@ namespace UnityEngine
         internal void Stop()
         {
             _finished = true;
-            _nested?.Stop();
         }
 
         internal bool Ready(bool endOfFrame)
@@ -289,7 +222,6 @@ namespace UnityEngine
                 case Wait.NextFrame: return Time.frameCount > _yieldFrame;
                 case Wait.Seconds: return Time.frameCount > _yieldFrame && Time.s_time + 1e-5 >= _until;
                 case Wait.Realtime: return Time.frameCount > _yieldFrame && Time.s_unscaled + 1e-5 >= _until;
-                case Wait.Other: return _waitOn == null || _waitOn._finished;
                 default: return false;
             }
         }
@@ -314,8 +246,6 @@ namespace UnityEngine
             }
             object current = _routine.Current;
             _yieldFrame = Time.frameCount;
-            _waitOn = null;
-            _nested = null;
             switch (current)
             {
                 case WaitForSeconds w:
@@ -328,14 +258,6 @@ namespace UnityEngine
                     break;
                 case WaitForEndOfFrame _:
                     _wait = Wait.EndOfFrame;
-                    break;
-                case Coroutine c:
-                    _wait = Wait.Other;
-                    _waitOn = c;
-                    break;
-                case IEnumerator e:
-                    _wait = Wait.Other;
-                    _waitOn = _nested = StandInLoop.StartRoutine(_owner, e);
                     break;
                 default:
                     _wait = Wait.NextFrame;

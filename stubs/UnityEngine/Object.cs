@@ -77,12 +77,6 @@ namespace UnityEngine
             if (!(obj is null)) obj.DestroyNow();
         }
 
-        public static void Destroy(Object obj, float t)
-        {
-            if (t <= 0f) Destroy(obj);
-            else StandInLoop.DestroyLater(obj, t);
-        }
-
         public static void DestroyImmediate(Object obj)
         {
             if (!(obj is null)) obj.DestroyNow();
@@ -108,24 +102,14 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => Find<T>(findObjectsInactive == FindObjectsInactive.Include, sortMode).ToArray();
 
-        public static T FindFirstObjectByType<T>() where T : Object => First<T>(false);
-
-        public static T FindAnyObjectByType<T>() where T : Object => First<T>(false);
-
-        public static T FindObjectOfType<T>() where T : Object => First<T>(false);
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => First<T>(includeInactive);
-
-        public static T[] FindObjectsOfType<T>() where T : Object => Find<T>(false, FindObjectsSortMode.None).ToArray();
+        public static T FindObjectOfType<T>() where T : Object
+        {
+            List<T> all = Find<T>(false, FindObjectsSortMode.None);
+            return all.Count > 0 ? all[0] : null;
+        }
 
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
             => Find<T>(includeInactive, FindObjectsSortMode.None).ToArray();
-
-        private static T First<T>(bool includeInactive) where T : Object
-        {
-            List<T> all = Find<T>(includeInactive, FindObjectsSortMode.None);
-            return all.Count > 0 ? all[0] : null;
-        }
 
         // Live game objects and their components, in creation order. As Unity, objects flagged DontSave are left out.
         private static List<T> Find<T>(bool includeInactive, FindObjectsSortMode sortMode) where T : Object
@@ -143,19 +127,6 @@ namespace UnityEngine
             }
             if (sortMode == FindObjectsSortMode.InstanceID) found.Sort((a, b) => a._id.CompareTo(b._id));
             return found;
-        }
-    }
-
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-
-        public static ScriptableObject CreateInstance(Type type)
-        {
-            var so = (ScriptableObject)Activator.CreateInstance(type, true);
-            StandInLoop.Send(so, "Awake");
-            StandInLoop.Send(so, "OnEnable");
-            return so;
         }
     }
 }

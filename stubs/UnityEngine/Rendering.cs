@@ -11,102 +11,20 @@ namespace UnityEngine
 {
     public class Renderer : Component
     {
-        private Material[] _materials = new Material[0];
-        // Slots whose material this renderer already copied for itself (Unity's .material instances).
-        private bool[] _instanced = new bool[0];
-
         public bool enabled { get; set; } = true;
 
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
 
-        public Material sharedMaterial
-        {
-            get => _materials.Length > 0 ? _materials[0] : null;
-            set
-            {
-                if (_materials.Length == 0)
-                {
-                    _materials = new Material[1];
-                    _instanced = new bool[1];
-                }
-                _materials[0] = value;
-                _instanced[0] = false;
-            }
-        }
-
-        public Material[] sharedMaterials
-        {
-            get => (Material[])_materials.Clone();
-            set
-            {
-                _materials = value == null ? new Material[0] : (Material[])value.Clone();
-                _instanced = new bool[_materials.Length];
-            }
-        }
-
-        // As Unity: reading copies the shared material once for this renderer ("name (Instance)"); writing sets the shared one.
-        public Material material
-        {
-            get => _materials.Length > 0 ? Instance(0) : null;
-            set => sharedMaterial = value;
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < _materials.Length; i++) Instance(i);
-                return (Material[])_materials.Clone();
-            }
-            set => sharedMaterials = value;
-        }
-
-        private Material Instance(int i)
-        {
-            if (!_instanced[i] && _materials[i] != null)
-            {
-                var copy = new Material(_materials[i]);
-                copy.name = _materials[i].name + " (Instance)";
-                _materials[i] = copy;
-                _instanced[i] = true;
-            }
-            return _materials[i];
-        }
-
-        // World axis-aligned box.
-        public Bounds bounds => WorldBounds();
-
-        internal virtual Bounds WorldBounds() => new Bounds(transform.position, Vector3.zero);
-
-        internal Bounds MeshToWorld(Mesh mesh)
-        {
-            if (mesh == null) return new Bounds(transform.position, Vector3.zero);
-            Bounds local = mesh.bounds;
-            Vector3 c = local.center, e = local.extents;
-            var b = new Bounds(transform.TransformPoint(c - e), Vector3.zero);
-            for (int i = 1; i < 8; i++)
-            {
-                var corner = new Vector3((i & 1) != 0 ? e.x : -e.x, (i & 2) != 0 ? e.y : -e.y, (i & 4) != 0 ? e.z : -e.z);
-                b.Encapsulate(transform.TransformPoint(c + corner));
-            }
-            return b;
-        }
+        public Material material { private get; set; }
     }
 
     public class MeshRenderer : Renderer
     {
-        internal override Bounds WorldBounds()
-        {
-            MeshFilter mf = GetComponent<MeshFilter>();
-            return MeshToWorld(mf != null ? mf.sharedMesh : null);
-        }
     }
 
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-
-        internal override Bounds WorldBounds() => MeshToWorld(sharedMesh);
     }
 
     public class ParticleSystemRenderer : Renderer
@@ -115,33 +33,7 @@ namespace UnityEngine
 
     public class MeshFilter : Component
     {
-        private Mesh _mesh;
-        private bool _instanced;
-
-        public Mesh sharedMesh
-        {
-            get => _mesh;
-            set
-            {
-                _mesh = value;
-                _instanced = false;
-            }
-        }
-
-        // As Unity: reading copies the shared mesh once for this filter (an empty mesh if there is none).
-        public Mesh mesh
-        {
-            get
-            {
-                if (!_instanced)
-                {
-                    _mesh = _mesh != null ? _mesh.Copy() : new Mesh();
-                    _instanced = true;
-                }
-                return _mesh;
-            }
-            set => sharedMesh = value;
-        }
+        public Mesh sharedMesh { get; set; }
     }
 
     public sealed class Mesh : Object
@@ -167,8 +59,6 @@ namespace UnityEngine
                 return b;
             }
         }
-
-        internal Mesh Copy() => new Mesh { name = name + " Instance", _vertices = (Vector3[])_vertices.Clone() };
     }
 
     public class Material : Object
@@ -201,38 +91,18 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => _colors[name] = value;
 
         public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : default;
-
-        // "_Color", else the shader's first colour property.
-        public Color color
-        {
-            get => GetColor(MainColor);
-            set => SetColor(MainColor, value);
-        }
-
-        private string MainColor => _properties.Contains("_Color") || _properties.Count == 0 ? "_Color" : _properties[0];
     }
 
     public class Texture : Object
     {
-        public virtual int width { get; }
-
-        public virtual int height { get; }
     }
 
+    // No pixels are kept.
     public sealed class Texture2D : Texture
     {
-        private readonly int _width;
-        private readonly int _height;
-
         public Texture2D(int width, int height)
         {
-            _width = width;
-            _height = height;
         }
-
-        public override int width => _width;
-
-        public override int height => _height;
     }
 
     public enum ParticleSystemShapeType
@@ -272,11 +142,7 @@ namespace UnityEngine
 
         public EmissionModule emission => new EmissionModule(this);
 
-        public bool isPlaying => _playing;
-
         public bool isEmitting => _playing && _emissionEnabled;
-
-        public bool isStopped => !_playing;
 
         public void Play(bool withChildren = true)
         {
@@ -351,27 +217,13 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         private readonly Dictionary<string, bool> _bools = new Dictionary<string, bool>();
-        private readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
-        private readonly Dictionary<string, int> _ints = new Dictionary<string, int>();
 
         public float speed { get; set; } = 1f;
 
         public void SetBool(string name, bool value) => _bools[name] = value;
 
-        public bool GetBool(string name) => _bools.TryGetValue(name, out bool v) && v;
-
         // A trigger is a bool that stays set until reset.
         public void SetTrigger(string name) => _bools[name] = true;
-
-        public void ResetTrigger(string name) => _bools[name] = false;
-
-        public void SetFloat(string name, float value) => _floats[name] = value;
-
-        public float GetFloat(string name) => _floats.TryGetValue(name, out float v) ? v : 0f;
-
-        public void SetInteger(string name, int value) => _ints[name] = value;
-
-        public int GetInteger(string name) => _ints.TryGetValue(name, out int v) ? v : 0;
     }
 
     public class Camera : Behaviour

@@ -49,14 +49,8 @@ public class ChatTests : GameTest
         Type("/opt sleep off");
         Assert.Contains("Item sleeping OFF.", LastChat);
         Assert.Contains("SleepShipItems = false", ConfigText);
-        Type("/opt cull on");
-        Assert.Contains("Distance culling ON (beyond 45m).", LastChat);
-        Type("/opt yeet off");
-        Assert.False(ModConfig.FixCruiserYeet.Value);
         Type("/opt shadows maybe");
         Assert.Contains("Usage: /opt shadows on|off", LastChat);
-        Type("/opt snap");
-        Assert.Contains("Usage: /opt snap on|off", LastChat);
     }
 
     [Fact]

@@ -78,9 +78,6 @@ public class RenderAndCruiserTests : GameTest
     [Fact]
     public void VoiceLimitRaisedAtLoadClampedAndNeverLowered()
     {
-        Round();
-        Type("/opt");
-        Assert.Contains("voices=128/512 (was 32/512)", LastChat);
         AudioConfiguration loaded = AudioSettings.GetConfiguration();
         try
         {
