@@ -17,7 +17,6 @@ namespace SimpleOptimize.Features
 
         private static bool IsLocal(PlayerControllerB player)
         {
-            // Cast to Object so Unity's equality is used.
             return player != null
                 && player == GameNetworkManager.Instance?.localPlayerController;
         }

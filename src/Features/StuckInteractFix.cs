@@ -28,7 +28,6 @@ namespace SimpleOptimize.Features
                     _setSince = -1f;
                     return;
                 }
-                // Cast to Object so Unity's equality is used.
                 if (__instance != GameNetworkManager.Instance?.localPlayerController) return;
                 if (!__instance.throwingObject)
                 {
