@@ -24,9 +24,6 @@ namespace Unity.Netcode
             _cursor = new Cursor { Bytes = (byte[])data.Clone() };
         }
 
-        public int Length => _cursor.Bytes.Length;
-        public int Position => _cursor.Position;
-
         public void ReadValueSafe<T>(out T value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged
         {
             value = default;
