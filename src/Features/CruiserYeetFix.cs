@@ -44,7 +44,7 @@ internal static class CruiserYeetFix
             {
                 if (p == null)
                     continue;
-                ulong id = p.playerClientId;
+                var id = (__instance, p.playerClientId);
 
                 // Not walking → ghost released (they may be seated or driving, where the
                 // vehicle drives collision or the vanilla reconcile already treats them right).
@@ -137,7 +137,7 @@ internal static class CruiserYeetFix
 
     // Restore collision for a player whose guard we're no longer holding (stopped walking,
     // started an animation, cleared the bounds, or the fix is off).
-    private static void Release(VehicleController v, PlayerControllerB p, ulong id)
+    private static void Release(VehicleController v, PlayerControllerB p, (VehicleController, ulong) id)
     {
         // Release only re-enables collision for players this patch ghosted, so vanilla's own
         // collision choices are never overridden.
@@ -147,11 +147,11 @@ internal static class CruiserYeetFix
     }
 
     /// <summary>
-    /// These maps are keyed by client id and persist across vehicles and rounds, since every
-    /// vehicle's Update writes to the same entries.
+    /// These maps are keyed by vehicle and client id, so each vehicle keeps its own frame, grace
+    /// and ghosts; they persist across rounds.
     /// </summary>
-    private static readonly Dictionary<ulong, Vector3> _lastRelPos = new Dictionary<ulong, Vector3>();
-    private static readonly Dictionary<ulong, float> _graceUntil = new Dictionary<ulong, float>();
-    private static readonly HashSet<ulong> _wasDeepInside = new HashSet<ulong>();
-    private static readonly HashSet<ulong> _ghosted = new HashSet<ulong>();
+    private static readonly Dictionary<(VehicleController, ulong), Vector3> _lastRelPos = new Dictionary<(VehicleController, ulong), Vector3>();
+    private static readonly Dictionary<(VehicleController, ulong), float> _graceUntil = new Dictionary<(VehicleController, ulong), float>();
+    private static readonly HashSet<(VehicleController, ulong)> _wasDeepInside = new HashSet<(VehicleController, ulong)>();
+    private static readonly HashSet<(VehicleController, ulong)> _ghosted = new HashSet<(VehicleController, ulong)>();
 }

@@ -146,6 +146,11 @@ namespace SimpleOptimize.Features
             PaletteSize = item.sprayCanMats.Length;
             if (!_vanilla.ContainsKey(item))
             {
+                // Cans destroyed since (in earlier rounds) are dropped, so the map keeps live cans only.
+                foreach (SprayPaintItem gone in new List<SprayPaintItem>(_vanilla.Keys))
+                {
+                    if (gone == null) { _vanilla.Remove(gone); }
+                }
                 _vanilla[item] = new ValueTuple<Material[], Material[], int>(
                     item.sprayCanMats, item.particleMats, item.sprayCanMatsIndex);
             }

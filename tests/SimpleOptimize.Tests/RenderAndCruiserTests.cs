@@ -114,6 +114,8 @@ public class RenderAndCruiserTests : GameTest
         StartOfRound round = Round();
         PlayerControllerB me = round.localPlayerController;
         VehicleController car = StandInGame.SpawnCruiser(new Vector3(20f, 0f, 0f));
+        // A second cruiser far off must neither open grace nor release the first one's ghost.
+        StandInGame.SpawnCruiser(new Vector3(-20f, 0f, 0f));
         bool Ghosted() => Physics.GetIgnoreCollision(car.physicsCollider, me.playerCollider);
         me.transform.position = new Vector3(26f, 0f, 0f);
         StandInLoop.Run(2f);
