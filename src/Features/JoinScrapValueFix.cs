@@ -72,11 +72,11 @@ namespace SimpleOptimize.Features
                         "show $0 to joiners.");
                 }
             }
-            catch (Exception arg)
+            catch (Exception e)
             {
                 // If reading the config fails, the patched RPC falls back to the game's own limit.
                 _cap = Vanilla;
-                Plugin.Logger.LogError($"[JoinScrapValues] {arg}");
+                Plugin.Logger.LogError($"[JoinScrapValues] {e}");
             }
         }
 

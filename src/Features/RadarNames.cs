@@ -74,9 +74,9 @@ namespace SimpleOptimize.Features
                 }
                 _tick = CoroutineRunner.Instance.StartCoroutine(Tick());
             }
-            catch (Exception arg)
+            catch (Exception e)
             {
-                Plugin.Logger.LogError($"[RadarNames.StartSession] {arg}");
+                Plugin.Logger.LogError($"[RadarNames.StartSession] {e}");
             }
         }
 
@@ -206,9 +206,9 @@ namespace SimpleOptimize.Features
                 // brought back in line.
                 RefreshLabel(map, changed);
             }
-            catch (Exception arg)
+            catch (Exception e)
             {
-                Plugin.Logger.LogError($"[RadarNames.Relabel] {arg}");
+                Plugin.Logger.LogError($"[RadarNames.Relabel] {e}");
             }
         }
 
@@ -258,9 +258,9 @@ namespace SimpleOptimize.Features
                 // loading may receive the order before it has a list to sort.
                 CoroutineRunner.Instance.StartCoroutine(SendLater(clientId));
             }
-            catch (Exception arg)
+            catch (Exception e)
             {
-                Plugin.Logger.LogError($"[RadarNames.OnHostClientConnected] {arg}");
+                Plugin.Logger.LogError($"[RadarNames.OnHostClientConnected] {e}");
             }
         }
 
@@ -351,9 +351,9 @@ namespace SimpleOptimize.Features
                     Send(others, rows);
                 }
             }
-            catch (Exception arg)
+            catch (Exception e)
             {
-                Plugin.Logger.LogError($"[RadarNames.Broadcast] {arg}");
+                Plugin.Logger.LogError($"[RadarNames.Broadcast] {e}");
             }
         }
 
@@ -418,9 +418,9 @@ namespace SimpleOptimize.Features
                 }
                 Apply(rows);
             }
-            catch (Exception arg)
+            catch (Exception e)
             {
-                Plugin.Logger.LogError($"[RadarNames.OnOrder] {arg}");
+                Plugin.Logger.LogError($"[RadarNames.OnOrder] {e}");
             }
         }
 
