@@ -82,7 +82,7 @@ internal static class CruiserSeatDisconnectFix
 
         // Give the vehicle back to the host when its owner is the leaver or no longer connected.
         var nm = NetworkManager.Singleton;
-        var owner = ((NetworkBehaviour)v).NetworkObject;
+        var owner = v.NetworkObject;
         // Only the server may change ownership; a host-owned vehicle is left alone.
         if (nm != null && nm.IsServer && owner != null && owner.IsSpawned
             && owner.OwnerClientId != NetworkManager.ServerClientId

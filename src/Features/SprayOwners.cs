@@ -163,9 +163,8 @@ namespace SimpleOptimize.Features
         {
             try
             {
-                FastBufferWriter.ForPrimitives fp = default(FastBufferWriter.ForPrimitives);
                 // Must be read before Read(reader); the order matches BroadcastOne's writes.
-                reader.ReadValueSafe(out ulong who, fp);
+                reader.ReadValueSafe(out ulong who);
                 Choice c = Read(reader);
 
                 NetworkManager nm = NetworkManager.Singleton;
@@ -200,8 +199,7 @@ namespace SimpleOptimize.Features
                 // 24 bytes: an 8-byte client id plus the 8-byte choice.
                 using (FastBufferWriter w = new FastBufferWriter(24, Allocator.Temp))
                 {
-                    FastBufferWriter.ForPrimitives fp = default(FastBufferWriter.ForPrimitives);
-                    w.WriteValueSafe(in who, fp);
+                    w.WriteValueSafe(in who);
                     Write(w, c);
                     nm.CustomMessagingManager.SendNamedMessageToAll(SprayWhoMsg, w, NetworkDelivery.Reliable);
                 }
@@ -217,9 +215,8 @@ namespace SimpleOptimize.Features
         /// </summary>
         private static void Write(FastBufferWriter w, Choice c)
         {
-            FastBufferWriter.ForPrimitives fp = default(FastBufferWriter.ForPrimitives);
             w.WriteByteSafe(c.Mode);
-            w.WriteValueSafe(in c.Index, fp);
+            w.WriteValueSafe(in c.Index);
             // Channels are truncated, not rounded: 0.5 gives 127, and reading back gives about
             // 0.498.
             w.WriteByteSafe((byte)(c.Colour.r * 255f));
@@ -230,8 +227,7 @@ namespace SimpleOptimize.Features
         private static Choice Read(FastBufferReader reader)
         {
             reader.ReadByteSafe(out byte mode);
-            FastBufferWriter.ForPrimitives fp = default(FastBufferWriter.ForPrimitives);
-            reader.ReadValueSafe(out int index, fp);
+            reader.ReadValueSafe(out int index);
             reader.ReadByteSafe(out byte r);
             reader.ReadByteSafe(out byte g);
             reader.ReadByteSafe(out byte b);

@@ -1,6 +1,5 @@
 using GameNetcodeStuff;
 using HarmonyLib;
-using UnityEngine;
 
 namespace SimpleOptimize.Features
 {
@@ -16,9 +15,8 @@ namespace SimpleOptimize.Features
         {
             try
             {
-                // Cast to Object so Unity's equality is used; only the local player's teleports
-                // trigger a sweep.
-                if ((Object)__instance == (Object)GameNetworkManager.Instance?.localPlayerController)
+                // Only the local player's teleports trigger a sweep.
+                if (__instance == GameNetworkManager.Instance?.localPlayerController)
                 {
                     RenderOptimizer.SweepNow();
                 }

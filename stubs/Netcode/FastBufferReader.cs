@@ -24,7 +24,7 @@ namespace Unity.Netcode
             _cursor = new Cursor { Bytes = (byte[])data.Clone() };
         }
 
-        public void ReadValueSafe<T>(out T value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged
+        public void ReadValueSafe<T>(out T value) where T : unmanaged
         {
             value = default;
             Take(MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref value, 1)));

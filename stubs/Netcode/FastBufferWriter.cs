@@ -11,9 +11,6 @@ namespace Unity.Netcode
     /// </summary>
     public struct FastBufferWriter : IDisposable
     {
-        /// <summary>Picks the primitive overload; carries nothing.</summary>
-        public struct ForPrimitives { }
-
         private sealed class Buffer
         {
             internal byte[] Bytes;
@@ -32,7 +29,7 @@ namespace Unity.Netcode
         public int Length => _buffer.Length;
 
         /// <summary>Writes the value's bytes (byte, bool, int, ulong, float, Vector3, Quaternion...).</summary>
-        public void WriteValueSafe<T>(in T value, ForPrimitives unused = default) where T : unmanaged
+        public void WriteValueSafe<T>(in T value) where T : unmanaged
         {
             T copy = value;
             Append(MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref copy, 1)));
