@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using HarmonyLib;
 using SimpleOptimize.Core;
 using SimpleOptimize.Features;
@@ -14,10 +15,10 @@ namespace SimpleOptimize.Patches
     internal static class FastTransitTranspilerPatch
     {
         [HarmonyTargetMethods]
-        static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> Targets() => FastCompanyTransit.TargetMethods();
+        static IEnumerable<MethodBase> Targets() => FastCompanyTransit.TargetMethods();
 
         [HarmonyTranspiler]
-        static System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> Transpiler(System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> instructions) => FastCompanyTransit.Transpiler(instructions);
+        static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) => FastCompanyTransit.Transpiler(instructions);
     }
 
     [HarmonyPatch(typeof(StartOfRound), "Start")]
