@@ -284,7 +284,7 @@ namespace SimpleOptimize.Features
         /// <summary>Current order as seen from the host: one row per entry, plus the fingerprint for change detection.</summary>
         private static List<(byte kind, ulong key, string name)> Build(out string fingerprint)
         {
-            var rows = new List<(byte, ulong, string)>();
+            var rows = new List<(byte kind, ulong key, string name)>();
             var sb = new StringBuilder();
             var list = StartOfRound.Instance?.mapScreen?.radarTargets;
             if (list != null)
@@ -312,7 +312,7 @@ namespace SimpleOptimize.Features
                     var r = rows[rows.Count - 1];
                     // The fingerprint covers kind, key and name, so a rename alone also triggers a
                     // resend.
-                    sb.Append(r.Item1).Append(':').Append(r.Item2).Append(':').Append(r.Item3).Append('|');
+                    sb.Append(r.kind).Append(':').Append(r.key).Append(':').Append(r.name).Append('|');
                 }
             }
             fingerprint = sb.ToString();

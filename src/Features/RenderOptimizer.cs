@@ -218,8 +218,7 @@ namespace SimpleOptimize.Features
                     continue;
                 }
 
-                Renderer[] rends;
-                if (!_itemRenderers.TryGetValue(o, out rends))
+                if (!_itemRenderers.TryGetValue(o, out Renderer[] rends))
                 {
                     _itemRenderers[o] = rends = o.GetComponentsInChildren<Renderer>();
                 }
@@ -325,8 +324,7 @@ namespace SimpleOptimize.Features
                 }
                 foreach (Renderer r in unseen)
                 {
-                    GrabbableObject owner;
-                    _hiddenOwner.TryGetValue(r, out owner);
+                    _hiddenOwner.TryGetValue(r, out GrabbableObject owner);
                     GiveBack(r, owner);
                 }
             }
@@ -350,8 +348,7 @@ namespace SimpleOptimize.Features
                 // Iterates a copy because GiveBack removes from _hidden.
                 foreach (Renderer r in new List<Renderer>(_hidden))
                 {
-                    GrabbableObject owner;
-                    _hiddenOwner.TryGetValue(r, out owner);
+                    _hiddenOwner.TryGetValue(r, out GrabbableObject owner);
                     GiveBack(r, owner);
                 }
                 _hidden.Clear();

@@ -61,8 +61,7 @@ namespace SimpleOptimize.Features
                     // A FRESH map entry is a BASELINE, not a mismatch: the first
                     // Reconcile on an existing box records who it was drawn for.
                     int key = box.GetInstanceID();
-                    ulong drawn;
-                    if (!_drawnFor.TryGetValue(key, out drawn))
+                    if (!_drawnFor.TryGetValue(key, out ulong drawn))
                     {
                         _drawnFor[key] = target.playerSteamId;
                         continue;

@@ -47,13 +47,13 @@ namespace SimpleOptimize.Features
 
         // "index|rrggbb" -> cloned+tinted material set, cached so every can
         // with the same choice shares one set.
-        private static readonly Dictionary<string, ValueTuple<Material[], Material[], int>> _sets =
-            new Dictionary<string, ValueTuple<Material[], Material[], int>>();
+        private static readonly Dictionary<string, (Material[] mats, Material[] particles, int index)> _sets =
+            new Dictionary<string, (Material[] mats, Material[] particles, int index)>();
 
         // ORIGINAL, untinted material sets, one per item, so a holder change
         // re-tints from THIS, not from whatever is currently on the can.
-        private static readonly Dictionary<SprayPaintItem, ValueTuple<Material[], Material[], int>> _vanilla =
-            new Dictionary<SprayPaintItem, ValueTuple<Material[], Material[], int>>();
+        private static readonly Dictionary<SprayPaintItem, (Material[] mats, Material[] particles, int index)> _vanilla =
+            new Dictionary<SprayPaintItem, (Material[] mats, Material[] particles, int index)>();
 
         internal static void Apply(SprayPaintItem item)
         {
@@ -77,10 +77,9 @@ namespace SimpleOptimize.Features
                 // Clamped so an out-of-range config index still picks a real entry. Example: a
                 // palette of 5 and index 9 gives 4.
                 int idx = Mathf.Clamp(ModConfig.SprayColorIndex.Value, 0, mats.Length - 1);
-                Color c;
                 // A custom mode with an unparsable hex falls through and behaves like palette mode
                 // with the same index.
-                if (mode == Mode.Custom && TryParseColor(ModConfig.SprayColorHex.Value, out c))
+                if (mode == Mode.Custom && TryParseColor(ModConfig.SprayColorHex.Value, out Color c))
                 {
                     // The array and the chosen material are cloned so the shared palette other
                     // cans use is not tinted.
@@ -151,8 +150,7 @@ namespace SimpleOptimize.Features
                 {
                     if (gone == null) { _vanilla.Remove(gone); }
                 }
-                _vanilla[item] = new ValueTuple<Material[], Material[], int>(
-                    item.sprayCanMats, item.particleMats, item.sprayCanMatsIndex);
+                _vanilla[item] = (item.sprayCanMats, item.particleMats, item.sprayCanMatsIndex);
             }
         }
 
@@ -169,25 +167,24 @@ namespace SimpleOptimize.Features
                 RememberVanilla(item);
                 // Every branch below starts from the untinted set, so switching holders never
                 // tints an already tinted material.
-                ValueTuple<Material[], Material[], int> vanilla = _vanilla[item];
+                var vanilla = _vanilla[item];
                 PlayerControllerB holder = item.playerHeldBy;
-                SprayOwners.Choice choice;
                 // Mode 0, an unheld can, or a holder whose choice is unknown all restore the
                 // originals.
-                if (holder == null || !SprayOwners.TryGet(holder.actualClientId, out choice) || choice.Mode == 0)
+                if (holder == null || !SprayOwners.TryGet(holder.actualClientId, out SprayOwners.Choice choice) || choice.Mode == 0)
                 {
-                    item.sprayCanMats = vanilla.Item1;
-                    item.particleMats = vanilla.Item2;
-                    item.sprayCanMatsIndex = vanilla.Item3;
+                    item.sprayCanMats = vanilla.mats;
+                    item.particleMats = vanilla.particles;
+                    item.sprayCanMatsIndex = vanilla.index;
                     SetParticleMaterials(item, item.sprayCanMatsIndex);
                     return;
                 }
 
-                int idx = Mathf.Clamp(choice.Index, 0, vanilla.Item1.Length - 1);
+                int idx = Mathf.Clamp(choice.Index, 0, vanilla.mats.Length - 1);
                 if (choice.Mode == 1)
                 {
-                    item.sprayCanMats = vanilla.Item1;
-                    item.particleMats = vanilla.Item2;
+                    item.sprayCanMats = vanilla.mats;
+                    item.particleMats = vanilla.particles;
                     item.sprayCanMatsIndex = idx;
                     SetParticleMaterials(item, idx);
                     return;
@@ -196,27 +193,26 @@ namespace SimpleOptimize.Features
                 // Key example: index 2 with pure red gives "2|FF0000"; cans with the same choice
                 // share one cloned set.
                 string key = idx + "|" + ColorUtility.ToHtmlStringRGB(choice.Colour);
-                ValueTuple<Material[], Material[], int> set;
-                if (!_sets.TryGetValue(key, out set))
+                if (!_sets.TryGetValue(key, out var set))
                 {
-                    Material[] mats = (Material[])vanilla.Item1.Clone();
+                    Material[] mats = (Material[])vanilla.mats.Clone();
                     Material one = new Material(mats[idx]);
                     LastTintProperty = Tint(one, choice.Colour) ?? "none";
                     mats[idx] = one;
-                    Material[] particles = vanilla.Item2;
+                    Material[] particles = vanilla.particles;
                     // Particles stay the original array when there is no entry at idx.
-                    if (vanilla.Item2 != null && idx < vanilla.Item2.Length)
+                    if (vanilla.particles != null && idx < vanilla.particles.Length)
                     {
-                        particles = (Material[])vanilla.Item2.Clone();
+                        particles = (Material[])vanilla.particles.Clone();
                         Material p = new Material(particles[idx]);
                         Tint(p, choice.Colour);
                         particles[idx] = p;
                     }
-                    set = new ValueTuple<Material[], Material[], int>(mats, particles, idx);
+                    set = (mats, particles, idx);
                     _sets[key] = set;
                 }
-                item.sprayCanMats = set.Item1;
-                item.particleMats = set.Item2;
+                item.sprayCanMats = set.mats;
+                item.particleMats = set.particles;
                 item.sprayCanMatsIndex = idx;
                 SetParticleMaterials(item, idx);
             }

@@ -70,9 +70,8 @@ namespace SimpleOptimize.Features
                 case "custom": mode = 2; break;
                 default: mode = 0; break;
             }
-            Color c;
             // On a failed parse c is left white, so a bad hex is sent as white.
-            SprayColor.TryParseColor(ModConfig.SprayColorHex.Value, out c);
+            SprayColor.TryParseColor(ModConfig.SprayColorHex.Value, out Color c);
             return new Choice(mode, ModConfig.SprayColorIndex.Value, c);
         }
 
