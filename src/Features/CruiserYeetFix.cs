@@ -65,9 +65,9 @@ internal static class CruiserYeetFix
                 Vector3 rel = vt.InverseTransformPoint(p.transform.position);
                 if (_lastRelPos.TryGetValue(id, out Vector3 prev))
                 {
-                    // 9 is 3 m squared (TeleportJumpMeters); e.g. a single 3.2 m step gives 10.24
-                    // > 9 and opens 1.5 s of grace.
-                    if ((rel - prev).sqrMagnitude > 9f) // 3 m step = a jump, not a walk (walking is ~0.1–0.5 m/frame)
+                    // Squared distances: TeleportJumpMeters squared is 9; e.g. a single 3.2 m step
+                    // gives 10.24 > 9 and opens 1.5 s of grace.
+                    if ((rel - prev).sqrMagnitude > TeleportJumpMeters * TeleportJumpMeters) // 3 m step = a jump, not a walk (walking is ~0.1–0.5 m/frame)
                         _graceUntil[id] = now + TeleportGraceSeconds;
                 }
                 _lastRelPos[id] = rel;

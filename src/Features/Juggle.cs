@@ -92,8 +92,6 @@ internal static class Juggle
         return Mathf.Clamp(configured, 0.05f, vanilla);
     }
 
-    private static float T(float vanilla) => SwitchGate(vanilla);
-
     /// <summary>True while the ship build mode is on.</summary>
     private static bool InBuildMode =>
         ShipBuildModeManager.Instance != null && ShipBuildModeManager.Instance.InBuildMode;
@@ -149,7 +147,7 @@ internal static class Juggle
         // Scrolls and the utility slot measure against the gated 0.3s; grabs and drops against the
         // gated 0.2s.
         float cd = k == Kind.ScrollForward || k == Kind.ScrollBack || k == Kind.Utility
-            ? T(0.3f) : T(0.2f);
+            ? SwitchGate(0.3f) : SwitchGate(0.2f);
         return p.timeSinceSwitchingSlots < cd
             || p.isGrabbingObjectAnimation
             || p.throwingObject;

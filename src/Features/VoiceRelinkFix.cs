@@ -144,11 +144,11 @@ internal static class VoiceRelinkFix
             if (!play) continue;
             var id = Expected(p);
             if (id == null) continue;
-            var why2 = Problem(p, id, seen);
-            if (why2 == null) continue;
-            if (why2 == "no voice link" && !forceRefresh) continue; // vanilla has not linked this slot yet: leave it to its own retry
+            var problem = Problem(p, id, seen);
+            if (problem == null) continue;
+            if (problem == "no voice link" && !forceRefresh) continue; // vanilla has not linked this slot yet: leave it to its own retry
 
-            bad.Add((i, id, why2));
+            bad.Add((i, id, problem));
         }
         if (bad.Count == 0) { Plugin.Logger.LogDebug($"[Voice] check ({why}): every voice link is right."); return; }
 
@@ -182,11 +182,11 @@ internal static class VoiceRelinkFix
         // Report what each bad slot ended up as.
         var sb = new System.Text.StringBuilder();
         // A fresh set, so objects recorded before the rebuild do not show as shared.
-        var seen2 = new HashSet<PlayerVoiceIngameSettings>();
+        var seenAfter = new HashSet<PlayerVoiceIngameSettings>();
         foreach (var b in bad)
         {
             var p = all[b.slot];
-            bool relinked = Problem(p, b.id, seen2) == null;
+            bool relinked = Problem(p, b.id, seenAfter) == null;
             // A slot that had no link and still has none is expected; it is logged at debug only.
             if (b.why == "no voice link" && !relinked) { Plugin.Logger.LogDebug($"[Voice] slot {b.slot} ({p.playerUsername}): no voice object yet, vanilla keeps trying."); continue; }
             sb.Clear();
