@@ -83,7 +83,7 @@ namespace SimpleOptimize.Features
                         // corrected without it.
                         if (img != null && GameNetworkManager.Instance != null && !GameNetworkManager.Instance.disableSteam)
                         {
-                            HUDManager.FillImageWithSteamProfile(img, (Steamworks.SteamId)target.playerSteamId, true);
+                            HUDManager.FillImageWithSteamProfile(img, target.playerSteamId, true);
                         }
                         Plugin.Logger.LogInfo("[Avatars] spectator box for slot " + target.playerClientId
                             + " was drawn for Steam " + drawn + "; now " + target.playerUsername
